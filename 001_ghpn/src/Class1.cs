@@ -6,7 +6,6 @@ using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
 using System.Windows.Forms;
-using Rhino.Display;
 
 namespace ghpn
 {

@@ -6,10 +6,8 @@ using System.Threading.Tasks;
 using Rhino;
 using Rhino.Commands;
 using Rhino.DocObjects;
-using Rhino.Display;
 using Rhino.Geometry;
 using Rhino.Input;
-using Rhino.Input.Custom;
 using Rhino.PlugIns;
 
 namespace rhpn

@@ -43,7 +43,7 @@ namespace rhpn
             };
             _toggleHelper = new ImageView()
             {
-                Image = new Bitmap(Properties.Resources.info),
+                Image = new Bitmap(rhpn.Properties.Resources.info),
                 Size = new Size(13, 13),
                 Cursor = Cursors.Pointer
             };
@@ -80,7 +80,7 @@ namespace rhpn
                 ToolTip = "This is in model unit"};
             _gapHelper = new ImageView()
             {
-                Image = new Bitmap(Properties.Resources.info),
+                Image = new Bitmap(rhpn.Properties.Resources.info),
                 Size = new Size(13, 13),
                 Cursor = Cursors.Pointer
             };

@@ -2,12 +2,9 @@ using System;
 using PolyNester;
 using Rhino;
 using Rhino.Commands;
-using Rhino.Display;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 using Rhino.Input;
-using Rhino.Input.Custom;
-using Rhino.Runtime;
 using Rhino.UI;
 
 namespace rhpn
