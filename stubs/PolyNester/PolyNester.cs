@@ -8,7 +8,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
-using System.Threading;
 using Clipper2Lib;
 using ClipperLib;
 
@@ -67,8 +66,7 @@ namespace PolyNester
         readonly List<Action> commands = new();
         readonly Paths64 boundPlaced = new();
         Path64 bound;
-        volatile bool cancel;
-        Action<ProgressChangedEventArgs> progress;
+        BackgroundWorker worker;
 
         public double SheetW { get; set; } = double.PositiveInfinity;
         public double SheetH { get; set; } = double.PositiveInfinity;
@@ -77,6 +75,8 @@ namespace PolyNester
 
         /// <summary>The sheet is given in model units while the points are scaled by this.</summary>
         const double Scale = 1e7;
+        /// <summary>How far, in integer units, a part may reach past what it touches, so that exact fits are found.</summary>
+        const long Slack = 2;
 
         public void SetBound(List<IntPoint> points) => bound = Positive(GeomUtil.ToPath(points));
 
@@ -100,26 +100,26 @@ namespace PolyNester
             commands.Add(() => Nest(parts, arbt, (int)quality));
         }
 
-        /// <summary>Runs the queued commands on a background thread, then calls completed once.</summary>
+        /// <summary>
+        /// Runs the queued commands on a background worker; progress and completion come back on the
+        /// caller's synchronization context, completion marked cancelled when CancelExecute stopped it.
+        /// </summary>
         public void ExecuteCommandBuffer(Action<ProgressChangedEventArgs> progress, Action<AsyncCompletedEventArgs> completed)
         {
             var queue = commands.ToList();
             commands.Clear();
-            cancel = false;
-            this.progress = progress;
-            new Thread(() =>
+            worker = new BackgroundWorker { WorkerReportsProgress = true, WorkerSupportsCancellation = true };
+            worker.DoWork += (s, e) =>
             {
-                Exception error = null;
-                try
-                {
-                    foreach (var command in queue.TakeWhile(c => !cancel)) command();
-                }
-                catch (Exception e) { error = e; }
-                completed(new AsyncCompletedEventArgs(error, cancel, null));
-            }) { IsBackground = true }.Start();
+                foreach (var command in queue) command();
+                e.Cancel = worker.CancellationPending;
+            };
+            worker.ProgressChanged += (s, e) => progress(e);
+            worker.RunWorkerCompleted += (s, e) => completed(e);
+            worker.RunWorkerAsync();
         }
 
-        public void CancelExecute() => cancel = true;
+        public void CancelExecute() => worker?.CancelAsync();
 
         public Mat3x3 GetNgonTransform(int handle)
         {
@@ -138,7 +138,7 @@ namespace PolyNester
             var container = arbt ? bound : null;
             int turns = quality == 0 ? 1 : quality == 1 ? 2 : 4 * (quality - 1);
 
-            for (int k = 0; k < OrderedHandles.Length && !cancel; k++)
+            for (int k = 0; k < OrderedHandles.Length && !worker.CancellationPending; k++)
             {
                 var n = ngons[OrderedHandles[k]];
                 var box = Clipper2Lib.Clipper.GetBounds(placed);
@@ -175,7 +175,7 @@ namespace PolyNester
                     placed.Add(bestShape);
                     PlacedFlag[k] = true;
                 }
-                progress?.Invoke(new ProgressChangedEventArgs(100 * (k + 1) / OrderedHandles.Length, null));
+                worker.ReportProgress(100 * (k + 1) / OrderedHandles.Length);
             }
         }
 
@@ -188,8 +188,8 @@ namespace PolyNester
             {
                 long left = -b.left, bottom = -b.top, right = (long)(SheetW * Scale) - b.right, top = (long)(SheetH * Scale) - b.bottom;
                 if (right < left || top < bottom) yield break;
-                inside = new Paths64 { Clipper2Lib.Clipper.MakePath(new[] { left, bottom, Math.Max(right, left + 1), bottom,
-                    Math.Max(right, left + 1), Math.Max(top, bottom + 1), left, Math.Max(top, bottom + 1) }) };
+                inside = new Paths64 { Clipper2Lib.Clipper.MakePath(new[] { left - Slack, bottom - Slack, right + Slack, bottom - Slack,
+                    right + Slack, top + Slack, left - Slack, top + Slack }) };
             }
             else if (container != null)
                 inside = Clipper2Lib.Clipper.Difference(
@@ -204,8 +204,8 @@ namespace PolyNester
             var blocked = new Paths64();
             foreach (var other in placed)
                 blocked.AddRange(NoFit(other, shape, convex && IsConvex(other)));
-            var region = inside == null ? Clipper2Lib.Clipper.Union(blocked, FillRule.NonZero)
-                : blocked.Count == 0 ? inside : Clipper2Lib.Clipper.Difference(inside, blocked, FillRule.NonZero);
+            blocked = Shrink(Clipper2Lib.Clipper.Union(blocked, FillRule.NonZero));
+            var region = inside == null ? blocked : Clipper2Lib.Clipper.Difference(inside, blocked, FillRule.NonZero);
             foreach (var path in region)
                 foreach (var p in path) yield return p;
         }
@@ -221,6 +221,8 @@ namespace PolyNester
             nfp.Add(new Path64(moving.Select(p => new Point64(fixedShape[0].X - p.X, fixedShape[0].Y - p.Y))));
             return nfp;
         }
+
+        static Paths64 Shrink(Paths64 region) => Clipper2Lib.Clipper.InflatePaths(region, -Slack, JoinType.Miter, EndType.Polygon, 2.0, 0.0);
 
         static double OptimalAngle(Path64 shape)
         {

@@ -129,6 +129,7 @@ namespace Rhino.Geometry
     public class ArcCurve : Curve
     {
         Circle circle;
+        double start; // where the circle's parameter starts, turned with the curve
 
         public ArcCurve(Circle circle) { this.circle = circle; }
 
@@ -139,17 +140,18 @@ namespace Rhino.Geometry
 
         public override PolylineCurve ToPolyline(double tolerance, double angleTolerance, double minimumEdgeLength, double maximumEdgeLength)
         {
-            int n = Math.Max(3, (int)Math.Ceiling(GetLength() / maximumEdgeLength));
+            int n = Math.Max(3, (int)Math.Ceiling(GetLength() / maximumEdgeLength - 1e-9));
             return new PolylineCurve(Enumerable.Range(0, n + 1).Select(i => new Point3d(
-                circle.Center.X + circle.Radius * Math.Cos(2 * Math.PI * (i % n) / n),
-                circle.Center.Y + circle.Radius * Math.Sin(2 * Math.PI * (i % n) / n),
+                circle.Center.X + circle.Radius * Math.Cos(start + 2 * Math.PI * (i % n) / n),
+                circle.Center.Y + circle.Radius * Math.Sin(start + 2 * Math.PI * (i % n) / n),
                 circle.Center.Z)));
         }
 
-        /// <summary>Moves the centre; a rigid transform keeps the radius.</summary>
+        /// <summary>Moves the centre and turns the start; a rigid transform keeps the radius.</summary>
         public override bool Transform(Transform xform)
         {
             circle.Center = xform * circle.Center;
+            start += Math.Atan2(xform.M10, xform.M00);
             return true;
         }
     }

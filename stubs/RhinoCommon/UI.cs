@@ -2,7 +2,11 @@
 // provides. No Eto platform package is served, so HeadlessPlatform answers every Eto handler with
 // a property store and no screen: controls start enabled and visible, a window shows on Show and
 // hides on Close, events that follow a property change are raised, and message boxes print.
+// The thread that makes the application is the UI thread: its synchronization context, like
+// Application.AsyncInvoke and Invoke from another thread (which waits), queues work that
+// RunIteration runs. Another thread becomes a UI thread by taking that context.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
@@ -10,6 +14,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
+using System.Threading;
 using Eto;
 using Eto.Forms;
 
@@ -46,9 +51,11 @@ namespace Rhino.UI
 
         class Handler : RealProxy
         {
+            static readonly ConcurrentQueue<Action> pending = new();
             readonly Dictionary<string, object> values = new();
+            readonly Type type;
 
-            public Handler(Type type) : base(type) { }
+            public Handler(Type type) : base(type) { this.type = type; }
 
             Widget Widget => values.TryGetValue("Widget", out var w) ? (Widget)w : null;
             object Callback => (Widget as ICallbackSource)?.Callback;
@@ -68,6 +75,7 @@ namespace Rhino.UI
                     var key = name.Substring(4);
                     bool changed = !values.TryGetValue(key, out var old) || !Equals(old, call.Args[0]);
                     values[key] = call.Args[0];
+                    if (call.Args[0] is Application) SynchronizationContext.SetSynchronizationContext(new UIContext());
                     if (changed && key != "Widget") Raise($"On{key}Changed", EventArgs.Empty);
                 }
                 else if (name.StartsWith("get_") && call.ArgCount == 0)
@@ -76,8 +84,17 @@ namespace Rhino.UI
                     if (!values.TryGetValue(key, out result) && (key == "Enabled" || key == "Visible"))
                         result = !(key == "Visible" && Widget is Window);
                 }
-                else if (name == "Invoke" || name == "AsyncInvoke")
+                else if (name == "Invoke" && SynchronizationContext.Current is UIContext)
                     ((Action)call.Args[0])();
+                else if (name == "Invoke" || name == "AsyncInvoke")
+                {
+                    var action = (Action)call.Args[0];
+                    var done = new ManualResetEventSlim();
+                    pending.Enqueue(() => { try { action(); } finally { done.Set(); } });
+                    if (name == "Invoke") done.Wait();
+                }
+                else if (name == "RunIteration")
+                    while (pending.TryDequeue(out var action)) action();
                 else if (name == "Show")
                 {
                     values["Visible"] = true;
@@ -93,7 +110,7 @@ namespace Rhino.UI
                         Raise("OnClosed", EventArgs.Empty);
                     }
                 }
-                else if (name == "ShowDialog" && GetProxiedType() == typeof(MessageBox.IHandler))
+                else if (name == "ShowDialog" && type == typeof(MessageBox.IHandler))
                 {
                     values.TryGetValue("Caption", out var caption);
                     values.TryGetValue("Text", out var text);
@@ -103,6 +120,11 @@ namespace Rhino.UI
                 if (result == null && method.ReturnType.IsValueType && method.ReturnType != typeof(void))
                     result = Activator.CreateInstance(method.ReturnType);
                 return new ReturnMessage(result, null, 0, call.LogicalCallContext, call);
+            }
+
+            class UIContext : SynchronizationContext
+            {
+                public override void Post(SendOrPostCallback d, object state) => pending.Enqueue(() => d(state));
             }
         }
     }
