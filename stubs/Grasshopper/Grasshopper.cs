@@ -15,7 +15,7 @@ namespace Grasshopper.Kernel
     public enum GH_ParamAccess { item = 0, list = 1, tree = 2 }
     public enum GH_DataMapping { None = 0, Flatten = 1, Graft = 2 }
     public enum GH_RuntimeMessageLevel { Blank = 0, Remark = 1, Warning = 10, Error = 20 }
-    public enum GH_Exposure { hidden = -1, primary = 2, secondary = 4, tertiary = 8, quarternary = 16 }
+    public enum GH_Exposure { primary = 2, secondary = 4, tertiary = 8 }
 
     public abstract class GH_AssemblyInfo
     {
@@ -33,8 +33,6 @@ namespace Grasshopper.Kernel
         internal readonly List<object> Default = new();
 
         public string Name { get; internal set; }
-        public string NickName { get; internal set; }
-        public GH_ParamAccess Access { get; internal set; }
         public GH_DataMapping DataMapping { get; set; }
         public bool Optional { get; set; }
         /// <summary>What the host set on an input, or what the last solution put out.</summary>
@@ -54,18 +52,18 @@ namespace Grasshopper.Kernel
         readonly List<GH_Param> list;
         internal GH_InputParamManager(List<GH_Param> list) { this.list = list; }
 
-        internal static int Add(List<GH_Param> list, string name, string nickname, GH_ParamAccess access, params object[] defaults)
+        internal static int Add(List<GH_Param> list, string name, params object[] defaults)
         {
-            var param = new GH_Param { Name = name, NickName = nickname, Access = access };
+            var param = new GH_Param { Name = name };
             param.Default.AddRange(defaults);
             list.Add(param);
             return list.Count - 1;
         }
 
         public GH_Param this[int index] => list[index];
-        public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access, int @default) => Add(list, name, nickname, access, @default);
-        public int AddCurveParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(list, name, nickname, access);
-        public int AddRectangleParameter(string name, string nickname, string description, GH_ParamAccess access, Rhino.Geometry.Rectangle3d @default) => Add(list, name, nickname, access, @default);
+        public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access, int @default) => Add(list, name, @default);
+        public int AddCurveParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(list, name);
+        public int AddRectangleParameter(string name, string nickname, string description, GH_ParamAccess access, Rhino.Geometry.Rectangle3d @default) => Add(list, name, @default);
     }
 
     public class GH_OutputParamManager
@@ -73,8 +71,8 @@ namespace Grasshopper.Kernel
         readonly List<GH_Param> list;
         internal GH_OutputParamManager(List<GH_Param> list) { this.list = list; }
 
-        public int AddTransformParameter(string name, string nickname, string description, GH_ParamAccess access) => GH_InputParamManager.Add(list, name, nickname, access);
-        public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access) => GH_InputParamManager.Add(list, name, nickname, access);
+        public int AddTransformParameter(string name, string nickname, string description, GH_ParamAccess access) => GH_InputParamManager.Add(list, name);
+        public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access) => GH_InputParamManager.Add(list, name);
     }
 
     public interface IGH_DataAccess
@@ -125,7 +123,7 @@ namespace Grasshopper.Kernel
 
         protected GH_Component(string name, string nickname, string description, string category, string subCategory)
         {
-            Name = name; NickName = nickname; Description = description; Category = category; SubCategory = subCategory;
+            Name = name; NickName = nickname; Description = description;
             RegisterInputParams(new GH_InputParamManager(Params.Input));
             RegisterOutputParams(new GH_OutputParamManager(Params.Output));
         }
@@ -133,8 +131,6 @@ namespace Grasshopper.Kernel
         public string Name { get; set; }
         public string NickName { get; set; }
         public string Description { get; set; }
-        public string Category { get; set; }
-        public string SubCategory { get; set; }
         public string Message { get; set; }
         public GH_ComponentParamServer Params { get; } = new();
         public Bitmap Icon_24x24 => Icon;
@@ -174,10 +170,10 @@ namespace Grasshopper.Kernel
 
 namespace Grasshopper.Kernel.Data
 {
+    /// <summary>Where data sits in a tree; this stand-in keeps every list flat.</summary>
     public class GH_Path
     {
-        public GH_Path(params int[] indices) { Indices = indices; }
-        public int[] Indices { get; }
+        public GH_Path(params int[] indices) { }
     }
 
     public class GH_Structure<T>
@@ -219,8 +215,7 @@ namespace GH_IO.Serialization
     {
         readonly Dictionary<string, object> items = new();
 
-        public GH_LooseChunk(string name) { Name = name; }
-        public string Name { get; }
+        public GH_LooseChunk(string name) { }
 
         public void SetBoolean(string itemName, bool itemValue) => items[itemName] = itemValue;
 

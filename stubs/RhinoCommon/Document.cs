@@ -89,7 +89,7 @@ namespace Rhino.PlugIns
 namespace Rhino.DocObjects
 {
     [Flags]
-    public enum ObjectType : uint { None = 0, Point = 1, Curve = 4, Surface = 8, AnyObject = 0xFFFFFFFF }
+    public enum ObjectType : uint { None = 0, Curve = 4 }
 
     public class RhinoObject
     {

@@ -11,7 +11,7 @@ using Rhino.Geometry;
 
 namespace Rhino.Input
 {
-    public enum GetBoxMode { All = 0, Corner = 1, ThreePoint = 2, Vertical = 3, Center = 4 }
+    public enum GetBoxMode { ThreePoint = 2 }
 
     public static class RhinoGet
     {
