@@ -9,7 +9,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using Clipper2Lib;
-using ClipperLib;
+using IntPoint = ClipperLib.IntPoint;
 
 namespace ClipperLib
 {
@@ -47,8 +47,8 @@ namespace PolyNester
         /// <summary>The outline offset outward by delta (inward when negative), in the same integer units.</summary>
         public static List<IntPoint> OffsetPolygon(List<IntPoint> poly, double delta)
         {
-            var result = Clipper2Lib.Clipper.InflatePaths(new Paths64 { ToPath(poly) }, delta, JoinType.Miter, EndType.Polygon, 2.0, 0.0);
-            return result.OrderByDescending(p => Math.Abs(Clipper2Lib.Clipper.Area(p))).First().Select(p => new IntPoint(p.X, p.Y)).ToList();
+            var result = Clipper.InflatePaths(new Paths64 { ToPath(poly) }, delta, JoinType.Miter, EndType.Polygon, 2.0, 0.0);
+            return result.OrderByDescending(p => Math.Abs(Clipper.Area(p))).First().Select(p => new IntPoint(p.X, p.Y)).ToList();
         }
     }
 
@@ -130,7 +130,7 @@ namespace PolyNester
 
         void Nest(List<int> parts, bool arbt, int quality)
         {
-            OrderedHandles = parts.OrderByDescending(h => Clipper2Lib.Clipper.Area(ngons[h].Shape)).ToArray();
+            OrderedHandles = parts.OrderByDescending(h => Clipper.Area(ngons[h].Shape)).ToArray();
             PlacedFlag = new bool[OrderedHandles.Length];
             // A rectangular run starts on a fresh sheet; boundary runs fill around earlier ones.
             var placed = arbt ? boundPlaced : new Paths64();
@@ -141,7 +141,7 @@ namespace PolyNester
             for (int k = 0; k < OrderedHandles.Length && !worker.CancellationPending; k++)
             {
                 var n = ngons[OrderedHandles[k]];
-                var box = Clipper2Lib.Clipper.GetBounds(placed);
+                var box = Clipper.GetBounds(placed);
                 (double area, long y, long x) best = (double.MaxValue, 0, 0);
                 Path64 bestShape = null;
                 double bestAngle = 0;
@@ -150,7 +150,7 @@ namespace PolyNester
                     double angle = n.Angle + 2 * Math.PI * t / turns;
                     var turned = Rotate(n.Shape, angle);
                     var shape = quality == 0 ? BoxOf(turned) : quality == 1 || n.Convex ? Hull(turned) : turned;
-                    var b = Clipper2Lib.Clipper.GetBounds(shape);
+                    var b = Clipper.GetBounds(shape);
                     foreach (var p in Positions(shape, quality <= 1 || n.Convex, placed, container, sheet))
                     {
                         long minX = b.left + p.X, minY = b.top + p.Y, maxX = b.right + p.X, maxY = b.bottom + p.Y;
@@ -163,7 +163,7 @@ namespace PolyNester
                         if (score.CompareTo(best) < 0)
                         {
                             best = score;
-                            bestShape = Clipper2Lib.Clipper.TranslatePath(shape, p.X, p.Y);
+                            bestShape = Clipper.TranslatePath(shape, p.X, p.Y);
                             bestAngle = angle;
                             n.Move = p;
                         }
@@ -182,18 +182,18 @@ namespace PolyNester
         /// <summary>Moves that put the shape touching, never overlapping, the placed parts and inside the container.</summary>
         IEnumerable<Point64> Positions(Path64 shape, bool convex, Paths64 placed, Path64 container, bool sheet)
         {
-            var b = Clipper2Lib.Clipper.GetBounds(shape);
+            var b = Clipper.GetBounds(shape);
             Paths64 inside = null;
             if (sheet)
             {
                 long left = -b.left, bottom = -b.top, right = (long)(SheetW * Scale) - b.right, top = (long)(SheetH * Scale) - b.bottom;
                 if (right < left || top < bottom) yield break;
-                inside = new Paths64 { Clipper2Lib.Clipper.MakePath(new[] { left - Slack, bottom - Slack, right + Slack, bottom - Slack,
+                inside = new Paths64 { Clipper.MakePath(new[] { left - Slack, bottom - Slack, right + Slack, bottom - Slack,
                     right + Slack, top + Slack, left - Slack, top + Slack }) };
             }
             else if (container != null)
-                inside = Clipper2Lib.Clipper.Difference(
-                    new Paths64 { Clipper2Lib.Clipper.TranslatePath(container, -shape[0].X, -shape[0].Y) },
+                inside = Clipper.Difference(
+                    new Paths64 { Clipper.TranslatePath(container, -shape[0].X, -shape[0].Y) },
                     Minkowski.Diff(shape, container, true), FillRule.NonZero);
             else if (placed.Count == 0)
             {
@@ -204,8 +204,8 @@ namespace PolyNester
             var blocked = new Paths64();
             foreach (var other in placed)
                 blocked.AddRange(NoFit(other, shape, convex && IsConvex(other)));
-            blocked = Shrink(Clipper2Lib.Clipper.Union(blocked, FillRule.NonZero));
-            var region = inside == null ? blocked : Clipper2Lib.Clipper.Difference(inside, blocked, FillRule.NonZero);
+            blocked = Shrink(Clipper.Union(blocked, FillRule.NonZero));
+            var region = inside == null ? blocked : Clipper.Difference(inside, blocked, FillRule.NonZero);
             foreach (var path in region)
                 foreach (var p in path) yield return p;
         }
@@ -217,12 +217,12 @@ namespace PolyNester
                 return new Paths64 { Hull(fixedShape.SelectMany(q => moving.Select(p => new Point64(q.X - p.X, q.Y - p.Y))).ToList()) };
             // The boundary sweep misses placements where one shape holds the other whole.
             var nfp = Minkowski.Diff(moving, fixedShape, true);
-            nfp.Add(Clipper2Lib.Clipper.TranslatePath(fixedShape, -moving[0].X, -moving[0].Y));
+            nfp.Add(Clipper.TranslatePath(fixedShape, -moving[0].X, -moving[0].Y));
             nfp.Add(new Path64(moving.Select(p => new Point64(fixedShape[0].X - p.X, fixedShape[0].Y - p.Y))));
             return nfp;
         }
 
-        static Paths64 Shrink(Paths64 region) => Clipper2Lib.Clipper.InflatePaths(region, -Slack, JoinType.Miter, EndType.Polygon, 2.0, 0.0);
+        static Paths64 Shrink(Paths64 region) => Clipper.InflatePaths(region, -Slack, JoinType.Miter, EndType.Polygon, 2.0, 0.0);
 
         static double OptimalAngle(Path64 shape)
         {
@@ -241,14 +241,14 @@ namespace PolyNester
 
         static double BoxArea(Path64 p)
         {
-            var b = Clipper2Lib.Clipper.GetBounds(p);
+            var b = Clipper.GetBounds(p);
             return (double)(b.right - b.left) * (b.bottom - b.top);
         }
 
         static Path64 BoxOf(Path64 p)
         {
-            var b = Clipper2Lib.Clipper.GetBounds(p);
-            return Clipper2Lib.Clipper.MakePath(new[] { b.left, b.top, b.right, b.top, b.right, b.bottom, b.left, b.bottom });
+            var b = Clipper.GetBounds(p);
+            return Clipper.MakePath(new[] { b.left, b.top, b.right, b.top, b.right, b.bottom, b.left, b.bottom });
         }
 
         static Path64 Rotate(Path64 p, double angle)
@@ -259,7 +259,7 @@ namespace PolyNester
 
         static Path64 Positive(Path64 p)
         {
-            if (Clipper2Lib.Clipper.Area(p) < 0) p.Reverse();
+            if (Clipper.Area(p) < 0) p.Reverse();
             return p;
         }
 
