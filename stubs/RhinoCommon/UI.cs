@@ -41,7 +41,6 @@ namespace Rhino.UI
     public class HeadlessPlatform : Platform
     {
         public override string ID => "Headless";
-        public override bool IsDesktop => true;
 
         public HeadlessPlatform()
         {
