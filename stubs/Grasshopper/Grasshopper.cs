@@ -15,7 +15,7 @@ namespace Grasshopper.Kernel
     public enum GH_ParamAccess { item = 0, list = 1, tree = 2 }
     public enum GH_DataMapping { None = 0, Flatten = 1, Graft = 2 }
     public enum GH_RuntimeMessageLevel { Blank = 0, Remark = 1, Warning = 10, Error = 20 }
-    public enum GH_Exposure { primary = 2, secondary = 4, tertiary = 8 }
+    public enum GH_Exposure { primary = 2, tertiary = 8 }
 
     public abstract class GH_AssemblyInfo
     {

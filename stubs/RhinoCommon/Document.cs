@@ -11,7 +11,7 @@ using Rhino.Geometry;
 
 namespace Rhino
 {
-    public enum UnitSystem { None = 0, Microns = 1, Millimeters = 2, Centimeters = 3, Meters = 4, Kilometers = 5, Inches = 8, Feet = 9 }
+    public enum UnitSystem { None = 0, Millimeters = 2, Centimeters = 3, Meters = 4 }
 
     public static class RhinoMath
     {
@@ -20,8 +20,7 @@ namespace Rhino
 
         static readonly Dictionary<UnitSystem, double> metres = new()
         {
-            [UnitSystem.Microns] = 1e-6, [UnitSystem.Millimeters] = 1e-3, [UnitSystem.Centimeters] = 1e-2,
-            [UnitSystem.Meters] = 1, [UnitSystem.Kilometers] = 1e3, [UnitSystem.Inches] = 0.0254, [UnitSystem.Feet] = 0.3048,
+            [UnitSystem.Millimeters] = 1e-3, [UnitSystem.Centimeters] = 1e-2, [UnitSystem.Meters] = 1,
         };
 
         /// <summary>The factor that turns a length in <paramref name="from"/> into <paramref name="to"/>; 1 when either is None.</summary>
