@@ -515,8 +515,8 @@ namespace ghpn
                 }
                 Message = $"nesting {Math.Round((1-(double)ofct/crvs.Count)*100,1)}%";
                 
-                // boundExt is passed as the guide. sheetidx is multiplied by its width when
-                // placing parts, so that width sets the spacing between passes.
+                // boundExt is never set, so its width is 0: a later pass stays in the one
+                // boundary, where the nester fills around what earlier passes placed.
                 StartNestRun(leftoverHandles, statuses, boundExt, accuracy, true);
                 leftoverHandles = null;
                 return;

@@ -163,6 +163,11 @@ namespace rhpn
                 cancelnext= true;
                 if (working)
                     current.CancelExecute();
+                // The controls stay off from locking until OutputNested unlocks. A run stopped by
+                // closing never gets there, so the curves it locked are unlocked here.
+                if (!_runButton.Enabled)
+                    foreach (var objRef in outlineRefs)
+                        RhinoDoc.ActiveDoc.Objects.Unlock(objRef.ObjectId, true);
             };
 
             InitUI();
