@@ -60,7 +60,7 @@ namespace ghpn
                 var modeItem = menu.Items.Add(relsample ? "Use natural sampling" : "Use relative sampling" ,  null, OnSampling) as ToolStripMenuItem;
                 modeItem.ToolTipText = "curve to polyline conversion heuristic\nleave this on relative if you're unsure\nplease recompute after toggle";
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                  
                    
@@ -260,7 +260,7 @@ namespace ghpn
                             this.statuses[idx] = $"sheet {sheetidx+1}";
                         }
                         else 
-                            this.statuses[idx] = $"overflow";
+                            this.statuses[idx] = "overflow";
                     }
                     // Parts that are left over are fed back to the next solve as a fresh pass.
                     // Both branches below expire the solution; when this list is empty, the next
@@ -465,13 +465,13 @@ namespace ghpn
                 return;
             }
             // Only the first curve of the boundary tree is used.
-            var bound = rawbnd.FirstItem(true).Value as Rhino.Geometry.Curve;
+            var bound = rawbnd.FirstItem(true).Value;
             if(bound==null ||!bound.IsValid) {
-                AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"bad boundary curve input");
+                AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "bad boundary curve input");
                 return;
             }
             if(!bound.IsPlanar()||!bound.IsClosed) {
-                AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"boundary curve should be closed and planar");
+                AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "boundary curve should be closed and planar");
                 return;
             }
 
