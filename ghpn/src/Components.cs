@@ -214,8 +214,6 @@ namespace ghpn
         }
 
         protected void StartNestRun(List<int> handles, string[] oldStatuses, Rhino.Geometry.Rectangle3d arrayGuide, int accuracy=2, bool arbt=false) {
-            var modelTol = Rhino.RhinoDoc.ActiveDoc.ModelAbsoluteTolerance;
-            var angleTol = Rhino.RhinoDoc.ActiveDoc.ModelAngleToleranceRadians;
             // Curve coordinates are scaled by 1e7 and rounded to Clipper integer points. 0.5 units
             // becomes 5,000,000. Mat3x3ToXform divides the translation by the same factor, so both
             // values must match.

@@ -473,11 +473,8 @@ namespace rhpn
         protected void StartNestRun(List<int> handles, string[] oldStatuses, Rectangle3d arrayGuide, int accuracy = 2, bool arbt=false)
         {
 
-            // Run-local copies of the document tolerances and the 1e7 integer scale. Only the
-            // scale is used below, and it must match the one BuildHandles used so that placement
+            // The 1e7 integer scale must match the one BuildHandles used so that placement
             // offsets convert back correctly.
-            var ATOL = RhinoDoc.ActiveDoc.ModelAbsoluteTolerance;
-            var ANG_TOL = RhinoDoc.ActiveDoc.ModelAngleToleranceRadians;
             double scale = 1e7;
             
             this.working = true;
