@@ -1,4 +1,4 @@
-// The add-on components' jobs (ghpn), computed as the add-on does, and behind the expiry check
+// The add-on's Packer and Stuffer (ghpn), computed as the add-on does, and behind the expiry check
 // driven as SolveInstance's fresh branch drives them.
 using System.Collections.Generic;
 using System.Linq;

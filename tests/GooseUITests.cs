@@ -1,4 +1,4 @@
-// The plug-in's jobs (rhpn): the GooseUp command, then the window behind its expiry check.
+// The plug-in (rhpn): the GooseUp command, then the window behind its expiry check.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,4 +1,4 @@
-// The rules both parts' jobs rest on: outline picking, sampling bounds, transform conversion.
+// The rules both parts rest on: outline picking, sampling bounds, transform conversion.
 using System;
 using System.Collections.Generic;
 using System.Linq;
